@@ -41,7 +41,7 @@ namespace dao4syncgdoc
                 System.UInt32 cbSize,
                 [MarshalAs(UnmanagedType.LPStr)] System.String pwzMimeProposed,
                 System.UInt32 dwMimeFlags,
-                out System.UInt32 ppwzMimeOut,
+                out System.IntPtr ppwzMimeOut,
                 System.UInt32 dwReserverd
             );
 
@@ -3094,9 +3094,9 @@ namespace dao4syncgdoc
                 }
                 try
                 {
-                    System.UInt32 mimetype;
+                    System.IntPtr mimetype;
                     FindMimeFromData(0, null, buffer, 256, null, 0, out mimetype, 0);
-                    System.IntPtr mimeTypePtr = new IntPtr(mimetype);
+                    System.IntPtr mimeTypePtr = mimetype;
                     string mime = Marshal.PtrToStringUni(mimeTypePtr);
                     Marshal.FreeCoTaskMem(mimeTypePtr);
                     logger.Info("Found MIME=" + mime + " file=" + filename);

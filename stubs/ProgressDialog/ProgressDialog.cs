@@ -1,0 +1,180 @@
+// Stands in for the Windows shell's progress dialog (the COM class ProgressDialog and its
+// IProgressDialog interface), which Mono cannot create: a small Windows Forms window on a UI
+// thread of its own.
+using System;
+using System.Drawing;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace dao4syncgdoc
+{
+    /// <summary>
+    /// The members of the shell's IProgressDialog that WinProgressDialog calls.
+    /// </summary>
+    internal interface IProgressDialog
+    {
+        void StartProgressDialog(IntPtr hwndParent, object punkEnableModless, uint dwFlags, IntPtr pvResevered);
+        void StopProgressDialog();
+        void SetTitle(string pwzTitle);
+        void SetAnimation(IntPtr hInstAnimation, ushort idAnimation);
+        bool HasUserCancelled();
+        void SetProgress(uint dwCompleted, uint dwTotal);
+        void SetProgress64(ulong ullCompleted, ulong ullTotal);
+        void SetLine(uint dwLineNum, string pwzString, bool fCompactPath, IntPtr pvResevered);
+        void SetCancelMsg(string pwzCancelMsg, object pvResevered);
+        void Timer(uint dwTimerAction, object pvResevered);
+    }
+
+    /// <summary>
+    /// Keeps what the setters give and shows it once the window is open; the window closes on
+    /// StopProgressDialog.
+    /// </summary>
+    internal class ProgressDialog : IProgressDialog
+    {
+        private const uint PROGDLG_MARQUEEPROGRESS = 0x20;
+        private string title = "";
+        private string[] lines = { "", "", "" };
+        private string cancelMsg = "";
+        private ushort animation = 0;
+        private ulong complete = 0;
+        private ulong total = 0;
+        private volatile bool cancelled = false;
+        private Form form = null;
+        private Label[] lineLabels = new Label[3];
+        private Label animationLabel, cancelLabel;
+        private ProgressBar bar;
+
+        public void StartProgressDialog(IntPtr hwndParent, object punkEnableModless, uint dwFlags, IntPtr pvResevered)
+        {
+            ManualResetEvent shown = new ManualResetEvent(false);
+            Exception error = null;
+            Thread thread = new Thread(delegate()
+            {
+                try
+                {
+                    Application.Run(CreateForm(dwFlags, shown));
+                }
+                catch (Exception e)
+                {
+                    error = e;
+                    shown.Set();
+                }
+            });
+            thread.IsBackground = true;
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            shown.WaitOne();
+            if (error != null) throw error;
+        }
+
+        public void StopProgressDialog()
+        {
+            if (form != null && !form.IsDisposed) form.BeginInvoke((MethodInvoker)form.Close);
+        }
+
+        public void SetTitle(string pwzTitle)
+        {
+            title = pwzTitle.TrimEnd('\0');
+            Refresh();
+        }
+
+        public void SetAnimation(IntPtr hInstAnimation, ushort idAnimation)
+        {
+            animation = idAnimation;
+            Refresh();
+        }
+
+        public bool HasUserCancelled()
+        {
+            return cancelled;
+        }
+
+        public void SetProgress(uint dwCompleted, uint dwTotal)
+        {
+            SetProgress64(dwCompleted, dwTotal);
+        }
+
+        public void SetProgress64(ulong ullCompleted, ulong ullTotal)
+        {
+            complete = ullCompleted;
+            total = ullTotal;
+            Refresh();
+        }
+
+        public void SetLine(uint dwLineNum, string pwzString, bool fCompactPath, IntPtr pvResevered)
+        {
+            lines[dwLineNum - 1] = pwzString.TrimEnd('\0');
+            Refresh();
+        }
+
+        public void SetCancelMsg(string pwzCancelMsg, object pvResevered)
+        {
+            cancelMsg = pwzCancelMsg.TrimEnd('\0');
+            Refresh();
+        }
+
+        public void Timer(uint dwTimerAction, object pvResevered)
+        {
+        }
+
+        private Form CreateForm(uint flags, ManualResetEvent shown)
+        {
+            Form f = new Form();
+            f.FormBorderStyle = FormBorderStyle.FixedDialog;
+            f.ControlBox = false;
+            f.StartPosition = FormStartPosition.CenterScreen;
+            f.ClientSize = new Size(420, 180);
+            for (int i = 0; i < 3; i++)
+                lineLabels[i] = AddLabel(f, 10 + i * 22);
+            animationLabel = AddLabel(f, 76);
+            bar = new ProgressBar();
+            bar.SetBounds(12, 102, 396, 20);
+            if ((flags & PROGDLG_MARQUEEPROGRESS) != 0) bar.Style = ProgressBarStyle.Marquee;
+            f.Controls.Add(bar);
+            cancelLabel = AddLabel(f, 140);
+            cancelLabel.Width = 300;
+            Button cancel = new Button();
+            cancel.Text = "Cancel";
+            cancel.SetBounds(333, 136, 75, 26);
+            cancel.Click += delegate
+            {
+                cancelled = true;
+                cancel.Enabled = false;
+                Show();
+            };
+            f.Controls.Add(cancel);
+            f.Shown += delegate
+            {
+                form = f;
+                Show();
+                shown.Set();
+            };
+            return f;
+        }
+
+        private static Label AddLabel(Form f, int top)
+        {
+            Label label = new Label();
+            label.SetBounds(12, top, 396, 20);
+            label.AutoEllipsis = true;
+            f.Controls.Add(label);
+            return label;
+        }
+
+        // Runs on the window's thread.
+        private void Show()
+        {
+            form.Text = title;
+            for (int i = 0; i < 3; i++)
+                lineLabels[i].Text = lines[i];
+            animationLabel.Text = animation == 0 ? "" : "Animation " + animation;
+            bar.Value = total == 0 ? 0 : (int)(Math.Min(complete, total) * 100 / total);
+            cancelLabel.Text = cancelled ? cancelMsg : "";
+        }
+
+        private void Refresh()
+        {
+            if (form != null && !form.IsDisposed) form.BeginInvoke((MethodInvoker)Show);
+        }
+    }
+}

@@ -1,0 +1,303 @@
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Xunit;
+
+namespace dao4syncgdoc.Tests
+{
+    /// <summary>The jobs of the library, each through IMyDAOGogDataSync as the host calls them.</summary>
+    public class JobTests
+    {
+        private static string Upload(IMyDAOGogDataSync sync, string name, string text, string folderId = "")
+        {
+            string result = "";
+            sync.CopyDocumentToRemote(Session.LocalFile(name, text), folderId, ref result);
+            Assert.StartsWith("<fi id=", result);
+            return Session.Attr(result, "id");
+        }
+
+        private static string Root(IMyDAOGogDataSync sync)
+        {
+            string result = "";
+            sync.GetRootFolder(ref result);
+            return result;
+        }
+
+        private static string Download(IMyDAOGogDataSync sync, string id, string name)
+        {
+            string path = Path.Combine(Path.GetDirectoryName(Session.LocalFile("x", "")), name);
+            string status = "";
+            sync.CopyDocumentToLocal(path, id, ref status);
+            Assert.Equal("<okay/>", status);
+            return File.ReadAllText(path);
+        }
+
+        [Fact]
+        public void SignInReadsTheRootAndARefusedPasswordIsAnError()
+        {
+            string user = Session.NewUser();
+            Upload(Session.Login(user), "kept.txt", "kept");
+            Assert.Contains("t=\"kept.txt\"", Root(Session.Login(user)));
+
+            string status = "";
+            new GogDocSync().Login(user, "", "", ref status);
+            Assert.StartsWith("<err>", status);
+        }
+
+        [Fact]
+        public void ProfileCountsQuotaWithoutTrashAndListsFeatures()
+        {
+            IMyDAOGogDataSync sync = Session.Login();
+            string id = Upload(sync, "a.bin", "0123456789");
+            Upload(sync, "b.bin", "abc");
+            string quota = "", rights = "", result = "";
+            sync.GetProfile(ref quota, ref rights);
+            Assert.Equal("13", quota);
+            Assert.Contains("ocr", rights.Split('#'));
+
+            sync.DeleteEntry(id, ref result);
+            sync.GetProfile(ref quota, ref rights);
+            Assert.Equal("3", quota);
+        }
+
+        [Fact]
+        public void ChangeStampGrowsWithEachChange()
+        {
+            IMyDAOGogDataSync sync = Session.Login();
+            string result = "";
+            long before = long.Parse(sync.GetLastChangeStamp());
+            sync.CreateFolder("Docs", "", ref result);
+            Assert.Equal(before + 1, long.Parse(sync.GetLastChangeStamp()));
+        }
+
+        [Fact]
+        public void FoldersListTheirOwnEntriesAndAnEmptyIdListsTheRoot()
+        {
+            IMyDAOGogDataSync sync = Session.Login();
+            string folder = "", listing = "";
+            sync.CreateFolder("Top", "", ref folder);
+            string folderId = Session.Attr(folder, "id");
+            Upload(sync, "inside.txt", "text", folderId);
+
+            sync.GetFolder(folderId, "/Top", ref listing);
+            Assert.StartsWith("<d><fi id=\"document:", listing);
+            Assert.Contains("t=\"inside.txt\"", listing);
+            Assert.DoesNotContain("t=\"Top\"", listing);
+
+            sync.GetFolder("", "/", ref listing);
+            Assert.Equal(Root(sync), listing);
+            Assert.StartsWith("<d><fo id=\"folder:", listing);
+            Assert.DoesNotContain("t=\"inside.txt\"", listing);
+        }
+
+        [Fact]
+        public void CacheKeepsFoldersBetweenRunsAndTakesChangesAtShutdown()
+        {
+            string user = Session.NewUser();
+            IMyDAOGogDataSync first = new GogDocSync();
+            first.CacheBehavior(true);
+            string status = "", result = "";
+            first.Login(user, "secret", "", ref status);
+            string id = Upload(first, "before.txt", "text");
+            first.Shutdown();
+
+            Thread.Sleep(1100);
+            Session.Login(user).RenameEntry("after.txt", id, "", ref result);
+
+            IMyDAOGogDataSync second = new GogDocSync();
+            second.CacheBehavior(true);
+            second.Login(user, "secret", "", ref status);
+            Assert.Contains("t=\"before.txt\"", Root(second));
+            second.Shutdown();
+
+            IMyDAOGogDataSync third = new GogDocSync();
+            third.CacheBehavior(true);
+            third.Login(user, "secret", "", ref status);
+            Assert.Contains("t=\"after.txt\"", Root(third));
+
+            third.ClearCache();
+            Assert.Empty(Directory.GetFiles(Path.Combine(Session.Root, "roaming", "DAO4Sync Docs Edition"), "*.img"));
+        }
+
+        [Fact]
+        public void UploadTurnsAFileIntoADocumentAndChecksTheLocalFile()
+        {
+            IMyDAOGogDataSync sync = Session.Login();
+            string result = "";
+            string id = Upload(sync, "letter.txt", "Dear reader");
+            Assert.StartsWith("document:", id);
+            Assert.Equal("Dear reader", Download(sync, id, "letter.txt"));
+
+            sync.CopyDocumentToRemote(Path.Combine(Session.Root, "missing.txt"), "", ref result);
+            Assert.Equal("<err>File not existing</err>", result);
+
+            sync.CopyDocumentToRemote(Session.LocalFile("empty.bin", ""), "", ref result);
+            Assert.StartsWith("file:", Session.Attr(result, "id"));
+        }
+
+        [Fact]
+        public void UpdateSendsNewContentAndNeedsAnId()
+        {
+            IMyDAOGogDataSync sync = Session.Login();
+            string result = "";
+            string id = Upload(sync, "notes.txt", "first");
+            sync.UpdateDocument(Session.LocalFile("notes.txt", "second"), id, ref result);
+            Assert.Equal(id, Session.Attr(result, "id"));
+            Assert.Equal("second", Download(sync, id, "notes.txt"));
+
+            sync.UpdateDocument(Session.LocalFile("notes.txt", "third"), "", ref result);
+            Assert.Equal("<err>Document Id missing</err>", result);
+        }
+
+        [Fact]
+        public void DownloadToAnotherExtensionExportsThatFormat()
+        {
+            IMyDAOGogDataSync sync = Session.Login();
+            string id = Upload(sync, "page.html", "<html><body><h1>Big title</h1><p>Some <b>bold</b> words</p></body></html>");
+            string text = Download(sync, id, "page.txt");
+            Assert.Contains("Big title", text);
+            Assert.Contains("Some bold words", text);
+            Assert.DoesNotContain("<", text);
+        }
+
+        [Fact]
+        public void FoldersAreMadeInTheRootOrInAFolder()
+        {
+            IMyDAOGogDataSync sync = Session.Login();
+            string top = "", inner = "", listing = "";
+            sync.CreateFolder("Top", "", ref top);
+            Assert.StartsWith("<fo id=\"folder:", top);
+            sync.CreateSubFolder("Inner", Session.Attr(top, "id"), ref inner);
+            Assert.StartsWith("<fo id=\"folder:", inner);
+            sync.GetFolder(Session.Attr(top, "id"), "/Top", ref listing);
+            Assert.Contains(Session.Attr(inner, "id"), listing);
+        }
+
+        [Fact]
+        public void EmptyDocumentsAndFilesAreMadeByTheirType()
+        {
+            IMyDAOGogDataSync sync = Session.Login();
+            string doc = "", file = "";
+            sync.CreateDocument("plan.doc", "", ref doc);
+            Assert.StartsWith("document:", Session.Attr(doc, "id"));
+            sync.CreateFile("data.bin", "", ref file);
+            Assert.StartsWith("file:", Session.Attr(file, "id"));
+            string root = Root(sync);
+            Assert.Contains("t=\"plan.doc\"", root);
+            Assert.Contains("t=\"data.bin\"", root);
+        }
+
+        [Fact]
+        public void DeleteRemovesAnEntryButNotTheRoot()
+        {
+            IMyDAOGogDataSync sync = Session.Login();
+            string result = "";
+            string id = Upload(sync, "old.txt", "old");
+            sync.DeleteEntry(id, ref result);
+            Assert.Equal("<okay/>", result);
+            Assert.DoesNotContain(id, Root(sync));
+
+            sync.DeleteEntry("folder:root", ref result);
+            Assert.Equal("<err>Cannot delete root folder</err>", result);
+        }
+
+        [Fact]
+        public void RenameChangesTheTitleAndNeedsAnId()
+        {
+            IMyDAOGogDataSync sync = Session.Login();
+            string result = "";
+            string id = Upload(sync, "draft.txt", "text");
+            sync.RenameEntry("final.txt", id, "", ref result);
+            Assert.Equal(id, Session.Attr(result, "id"));
+            Assert.Contains("t=\"final.txt\"", Root(sync));
+
+            sync.RenameEntry("other.txt", "", "", ref result);
+            Assert.Equal("<err>Document Id missing</err>", result);
+        }
+
+        [Fact]
+        public void MoveGoesIntoAFolderAndBackToTheRoot()
+        {
+            IMyDAOGogDataSync sync = Session.Login();
+            string folder = "", result = "", listing = "";
+            sync.CreateFolder("Box", "", ref folder);
+            string folderId = Session.Attr(folder, "id");
+            string id = Upload(sync, "item.txt", "text");
+
+            sync.MoveEntry(id, "", folderId, ref result);
+            Assert.Equal(id, Session.Attr(result, "id"));
+            Assert.DoesNotContain(id, Root(sync));
+            sync.GetFolder(folderId, "/Box", ref listing);
+            Assert.Contains(id, listing);
+
+            sync.MoveEntry(id, folderId, "", ref result);
+            Assert.Contains(id, Root(sync));
+            sync.GetFolder(folderId, "/Box", ref listing);
+            Assert.DoesNotContain(id, listing);
+
+            sync.MoveEntry("", folderId, "", ref result);
+            Assert.Equal("<err>Source Id missing</err>", result);
+        }
+
+        [Fact]
+        public void LastServerErrorTellsWhyAnIdWasRefused()
+        {
+            IMyDAOGogDataSync sync = Session.Login();
+            string result = "", message = "", code = "";
+            sync.RenameEntry("name.txt", "document:nothere", "", ref result);
+            Assert.StartsWith("<err>", result);
+            sync.GetLastServerError(ref message, ref code);
+            Assert.Equal("ResourceNotFoundException", code);
+            Assert.Contains("document:nothere", message);
+        }
+
+        [Fact]
+        public void TranslateOpensTheTranslatePageOfTheDocument()
+        {
+            IMyDAOGogDataSync sync = Session.Login();
+            string result = "";
+            string id = Upload(sync, "story.txt", "Once upon a time");
+            sync.TranslateDocument("", id, "", "de", ref result);
+            Assert.Equal("<okay/>", result);
+            Assert.Contains("/translate?id=" + id.Substring("document:".Length) + "&title=story_DE.txt&lang=de", File.ReadAllText(Session.OpenerLog));
+        }
+
+        [Fact]
+        public void TranslateUploadMakesALanguageCopyOfConvertibleFilesOnly()
+        {
+            IMyDAOGogDataSync sync = Session.Login();
+            string result = "";
+            sync.TranslateDocumentV3(Session.LocalFile("story.txt", "Once upon a time"), "", "fr", ref result);
+            Assert.Equal("<okay/>", result);
+            Assert.Contains("t=\"story_FR.txt\"", Root(sync));
+
+            sync.TranslateDocumentV3(Session.LocalFile("story.bin", "data"), "", "fr", ref result);
+            Assert.Equal("<err>Arbitrary will not be supported</err>", result);
+        }
+    
+        [Fact]
+        public void TextIsReadFromAnImageIntoADocumentButNotFromText()
+        {
+            IMyDAOGogDataSync sync = Session.Login();
+            string result = "";
+            string path = Path.Combine(Path.GetDirectoryName(Session.LocalFile("x", "")), "scan.png");
+            using (Bitmap image = new Bitmap(700, 120))
+            using (Graphics g = Graphics.FromImage(image))
+            using (Font font = new Font(FontFamily.GenericSansSerif, 36))
+            {
+                g.Clear(Color.White);
+                g.DrawString("HELLO PRINTED WORLD", font, Brushes.Black, 10, 30);
+                image.Save(path, ImageFormat.Png);
+            }
+            sync.ExtractTextFromDocument(path, "", ref result);
+            Assert.Equal("<okay/>", result);
+            string id = Regex.Match(Root(sync), "id=\"([^\"]*)\" t=\"scan_as_text.doc\"").Groups[1].Value;
+            Assert.Contains("HELLO PRINTED WORLD", Download(sync, id, "scan.txt"));
+
+            sync.ExtractTextFromDocument(Session.LocalFile("plain.txt", "text"), "", ref result);
+            Assert.Equal("<err>File Type is not supported</err>", result);
+        }
+    }
+}

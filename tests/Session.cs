@@ -1,0 +1,78 @@
+using System;
+using System.IO;
+using System.Text.RegularExpressions;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace dao4syncgdoc.Tests
+{
+    /// <summary>
+    /// Lays out what the installed host has (its two folders, with empty.txt) under a temp folder,
+    /// keeps the Documents List stand-in's accounts there too, and signs in a new account per test.
+    /// </summary>
+    internal static class Session
+    {
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "gogdocsync-tests-" + Guid.NewGuid().ToString("N"));
+        /// <summary>Where the desktop opener stand-in (stubs/xdg-open, first on PATH) logs.</summary>
+        public static readonly string OpenerLog = Path.Combine(Root, "opened.log");
+        public static readonly string RepoRoot = FindRepoRoot();
+
+        static Session()
+        {
+            Environment.SetEnvironmentVariable("AppData", Path.Combine(Root, "roaming"));
+            Environment.SetEnvironmentVariable("LocalAppData", Path.Combine(Root, "local"));
+            Environment.SetEnvironmentVariable("GDOCS_STORE", Path.Combine(Root, "store"));
+            Environment.SetEnvironmentVariable("XDG_OPEN_LOG", OpenerLog);
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(RepoRoot, "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+            Directory.CreateDirectory(Path.Combine(Root, "roaming", "DAO4Sync Docs Edition"));
+            Directory.CreateDirectory(Path.Combine(Root, "local", "DAO4Sync Docs Edition"));
+            File.WriteAllText(Path.Combine(Root, "local", "DAO4Sync Docs Edition", "empty.txt"), "");
+        }
+
+        private static string FindRepoRoot()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "tests", "Tests.csproj")))
+                dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
+            return dir;
+        }
+
+        public static string NewUser()
+        {
+            return "user" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.com";
+        }
+
+        public static IMyDAOGogDataSync Login(string user)
+        {
+            IMyDAOGogDataSync sync = new GogDocSync();
+            string status = "";
+            sync.Login(user, "secret", "", ref status);
+            Assert.Equal("<okay/>", status);
+            return sync;
+        }
+
+        public static IMyDAOGogDataSync Login()
+        {
+            return Login(NewUser());
+        }
+
+        /// <summary>A file of the given name and text in a folder of its own.</summary>
+        public static string LocalFile(string name, string text)
+        {
+            string dir = Path.Combine(Root, "files", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string path = Path.Combine(dir, name);
+            File.WriteAllText(path, text);
+            return path;
+        }
+
+        /// <summary>The value of an attribute of the first element in a result string.</summary>
+        public static string Attr(string xml, string name)
+        {
+            Match m = Regex.Match(xml, "\\b" + name + "=\"([^\"]*)\"");
+            Assert.True(m.Success, name + " missing in " + xml);
+            return m.Groups[1].Value;
+        }
+    }
+}
