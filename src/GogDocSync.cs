@@ -1467,7 +1467,7 @@ namespace dao4syncgdoc
                 alternateUri = alternateUri + "&lang=" + language;
                 try
                 {
-                    Process.Start(alternateUri);
+                    Process.Start("xdg-open", "\"" + alternateUri + "\"");
                     RefreshFolder("");
                     result = "<okay/>";
                 }
@@ -2012,7 +2012,7 @@ namespace dao4syncgdoc
                             temp2.Append(buffer2, 0, readed);
 
                             string xx = temp2.ToString();
-                            if(xx.StartsWith("\0"))
+                            if(xx.StartsWith("\0", StringComparison.Ordinal))
                             {            
                                 break;
                             }
@@ -2060,7 +2060,7 @@ namespace dao4syncgdoc
 
                         DeleteFiles(inputs);
 
-                        Process.Start(finalMp3Path);
+                        Process.Start("xdg-open", "\"" + finalMp3Path + "\"");
                         output.Close();
                     }
                 }

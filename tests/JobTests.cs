@@ -261,7 +261,8 @@ namespace dao4syncgdoc.Tests
             string id = Upload(sync, "story.txt", "Once upon a time");
             sync.TranslateDocument("", id, "", "de", ref result);
             Assert.Equal("<okay/>", result);
-            Assert.Contains("/translate?id=" + id.Substring("document:".Length) + "&title=story_DE.txt&lang=de", File.ReadAllText(Session.OpenerLog));
+            string expected = "/translate?id=" + id.Substring("document:".Length) + "&title=story_DE.txt&lang=de";
+            Assert.Contains(expected, Session.Opened(expected));
         }
 
         [Fact]

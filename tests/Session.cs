@@ -67,6 +67,14 @@ namespace dao4syncgdoc.Tests
             return path;
         }
 
+        /// <summary>What the desktop opener was asked to open, once it holds the text (it runs apart).</summary>
+        public static string Opened(string text)
+        {
+            for (int i = 0; i < 100 && !(File.Exists(OpenerLog) && File.ReadAllText(OpenerLog).Contains(text)); i++)
+                System.Threading.Thread.Sleep(100);
+            return File.Exists(OpenerLog) ? File.ReadAllText(OpenerLog) : "";
+        }
+
         /// <summary>The value of an attribute of the first element in a result string.</summary>
         public static string Attr(string xml, string name)
         {

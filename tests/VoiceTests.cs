@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Threading;
 using NAudio.Wave;
 using Xunit;
 
@@ -54,9 +53,7 @@ namespace dao4syncgdoc.Tests
                     frames++;
             }
             Assert.True(frames > 0);
-            for (int i = 0; i < 100 && !(File.Exists(Session.OpenerLog) && File.ReadAllText(Session.OpenerLog).Contains("speech.mp3")); i++)
-                Thread.Sleep(100);
-            Assert.Contains("speech.mp3", File.ReadAllText(Session.OpenerLog));
+            Assert.Contains("speech.mp3", Session.Opened("speech.mp3"));
 
             string id = Upload(sync, "speech.bin", "data");
             Assert.StartsWith("file:", id);

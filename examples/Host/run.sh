@@ -4,7 +4,7 @@
 set -euo pipefail
 root="$(cd "$(dirname "$0")/../.." && pwd)"
 bin="$root/examples/Host/bin/Debug/net48"
-dotnet build -nologo -v q -clp:NoSummary "$root/examples/Host/Host.csproj" >&2
+build=$(dotnet build -nologo -v q "$root/examples/Host/Host.csproj" 2>&1) || { echo "$build" >&2; exit 1; }
 
 export AppData="${AppData:-$HOME/.local/share}"
 export LocalAppData="${LocalAppData:-$HOME/.cache}"

@@ -120,6 +120,7 @@ namespace dao4syncgdoc
         private Form CreateForm(uint flags, ManualResetEvent shown)
         {
             Form f = new Form();
+            form = f;
             f.FormBorderStyle = FormBorderStyle.FixedDialog;
             f.ControlBox = false;
             f.StartPosition = FormStartPosition.CenterScreen;
@@ -145,7 +146,6 @@ namespace dao4syncgdoc
             f.Controls.Add(cancel);
             f.Shown += delegate
             {
-                form = f;
                 Show();
                 shown.Set();
             };
@@ -174,7 +174,7 @@ namespace dao4syncgdoc
 
         private void Refresh()
         {
-            if (form != null && !form.IsDisposed) form.BeginInvoke((MethodInvoker)Show);
+            if (form != null && form.IsHandleCreated && !form.IsDisposed) form.BeginInvoke((MethodInvoker)Show);
         }
     }
 }
