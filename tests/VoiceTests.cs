@@ -1,13 +1,12 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
 using NAudio.Wave;
 using Xunit;
 
 namespace dao4syncgdoc.Tests
 {
-    /// <summary>Starts the speech endpoint stand-in (stubs/Tts) and sends web requests through it as their proxy.</summary>
+    /// <summary>Starts the speech endpoint stand-in (stubs/Tts) and makes it the http_proxy of web requests.</summary>
     public sealed class TtsServer : IDisposable
     {
         private readonly Process server;
@@ -18,7 +17,7 @@ namespace dao4syncgdoc.Tests
             info.UseShellExecute = false;
             info.RedirectStandardOutput = true;
             server = Process.Start(info);
-            WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", int.Parse(server.StandardOutput.ReadLine()));
+            Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + server.StandardOutput.ReadLine());
         }
 
         public void Dispose()
