@@ -24,14 +24,12 @@ namespace Google.GData.Client
 
     public class RequestSettings
     {
-        public string Application { get; private set; }
         public GDataCredentials Credentials { get; private set; }
         public bool AutoPaging { get; set; }
         public int PageSize { get; set; }
 
         public RequestSettings(string applicationName, GDataCredentials credentials)
         {
-            Application = applicationName;
             Credentials = credentials;
         }
     }
@@ -69,10 +67,7 @@ namespace Google.GData.Client
 
     public enum GDataRequestType
     {
-        Query,
-        Insert,
-        Update,
-        Delete
+        Insert
     }
 
     /// <summary>
