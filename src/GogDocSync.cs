@@ -694,7 +694,7 @@ namespace dao4syncgdoc
                             if (useCaching)
                             {
                                 keys.Add(resourceId);
-                                entryToFolderMap.Add(resourceId, DOCS_ROOT);
+                                entryToFolderMap[resourceId] = DOCS_ROOT;
                             }
                         }
                     }
@@ -822,7 +822,7 @@ namespace dao4syncgdoc
                         if (useCaching)
                         {
                             keys.Add(resourceId);
-                            entryToFolderMap.Add(resourceId, folderId);
+                            entryToFolderMap[resourceId] = folderId;
                         }
                     }
                     result += "</d>";

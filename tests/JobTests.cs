@@ -118,7 +118,7 @@ namespace dao4syncgdoc.Tests
             Assert.Contains("t=\"after.txt\"", Root(third));
 
             third.ClearCache();
-            Assert.Empty(Directory.GetFiles(Path.Combine(Session.Root, "roaming", "DAO4Sync Docs Edition"), "*.img"));
+            Assert.Empty(Directory.GetFiles(Session.AppFolder, "*.img"));
         }
 
         [Fact]
@@ -266,14 +266,27 @@ namespace dao4syncgdoc.Tests
         }
 
         [Fact]
-        public void TranslateUploadMakesALanguageCopyOfConvertibleFilesOnly()
+        public void TranslateUploadStoresATranslationOfConvertibleFilesOnly()
         {
-            IMyDAOGogDataSync sync = Session.Login();
-            string result = "";
-            sync.TranslateDocumentV3(Session.LocalFile("story.txt", "Once upon a time"), "", "fr", ref result);
-            Assert.Equal("<okay/>", result);
-            Assert.Contains("t=\"story_FR.txt\"", Root(sync));
+            IMyDAOGogDataSync sync = new GogDocSync();
+            sync.CacheBehavior(true);
+            string english = "Thank you for your patience. The house is big.";
+            string status = "", folder = "", result = "", listing = "";
+            sync.Login(Session.NewUser(), "secret", "", ref status);
+            sync.CreateFolder("Box", "", ref folder);
+            string folderId = Session.Attr(folder, "id");
+            Upload(sync, "story.txt", english, folderId);
+            sync.GetFolder(folderId, "/Box", ref listing);
 
+            sync.TranslateDocumentV3(Session.LocalFile("story.txt", english), folderId, "es", ref result);
+            Assert.Equal("<okay/>", result);
+            sync.GetFolder(folderId, "/Box", ref listing);
+            Assert.Contains("t=\"story_ES.txt\"", listing);
+            string id = Regex.Match(listing, "id=\"([^\"]*)\" t=\"story_ES.txt\"").Groups[1].Value;
+            Assert.Contains("casa", Download(sync, id, "story.txt"));
+
+            sync.TranslateDocumentV3(Session.LocalFile("story.txt", english), folderId, "de", ref result);
+            Assert.StartsWith("<err>", result);
             sync.TranslateDocumentV3(Session.LocalFile("story.bin", "data"), "", "fr", ref result);
             Assert.Equal("<err>Arbitrary will not be supported</err>", result);
         }

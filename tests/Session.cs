@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -17,6 +18,8 @@ namespace dao4syncgdoc.Tests
         /// <summary>Where the desktop opener stand-in (stubs/xdg-open, first on PATH) logs.</summary>
         public static readonly string OpenerLog = Path.Combine(Root, "opened.log");
         public static readonly string RepoRoot = FindRepoRoot();
+        /// <summary>The host's folder under AppData, where the cache images go.</summary>
+        public static readonly string AppFolder;
 
         static Session()
         {
@@ -25,9 +28,19 @@ namespace dao4syncgdoc.Tests
             Environment.SetEnvironmentVariable("GDOCS_STORE", Path.Combine(Root, "store"));
             Environment.SetEnvironmentVariable("XDG_OPEN_LOG", OpenerLog);
             Environment.SetEnvironmentVariable("PATH", Path.Combine(RepoRoot, "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
-            Directory.CreateDirectory(Path.Combine(Root, "roaming", "DAO4Sync Docs Edition"));
-            Directory.CreateDirectory(Path.Combine(Root, "local", "DAO4Sync Docs Edition"));
-            File.WriteAllText(Path.Combine(Root, "local", "DAO4Sync Docs Edition", "empty.txt"), "");
+            GogDocSync sync = new GogDocSync();
+            AppFolder = HostFolder(sync, "APP_TEMP_DIR");
+            Directory.CreateDirectory(AppFolder);
+            string local = HostFolder(sync, "LOCAL_APP_TEMP_DIR");
+            Directory.CreateDirectory(local);
+            File.WriteAllText(local + "empty.txt", "");
+        }
+
+        /// <summary>A folder of the host's as GogDocSync names it in a private field, expanded.</summary>
+        private static string HostFolder(GogDocSync sync, string field)
+        {
+            FieldInfo name = typeof(GogDocSync).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance);
+            return Environment.ExpandEnvironmentVariables((string)name.GetValue(sync));
         }
 
         private static string FindRepoRoot()

@@ -14,12 +14,12 @@ namespace dao4syncgdoc.Host
     {
         private static void Main()
         {
-            Directory.CreateDirectory(Environment.ExpandEnvironmentVariables("%AppData%\\DAO4Sync Docs Edition\\"));
-            string local = Environment.ExpandEnvironmentVariables("%LocalAppData%\\DAO4Sync Docs Edition\\");
+            GogDocSync sync = new GogDocSync();
+            Directory.CreateDirectory(HostFolder(sync, "APP_TEMP_DIR"));
+            string local = HostFolder(sync, "LOCAL_APP_TEMP_DIR");
             Directory.CreateDirectory(local);
             File.WriteAllText(local + "empty.txt", "");
 
-            IMyDAOGogDataSync sync = new GogDocSync();
             string line;
             while ((line = Console.ReadLine()) != null)
             {
@@ -55,6 +55,13 @@ namespace dao4syncgdoc.Host
                     Console.WriteLine("exception: " + e.InnerException.Message);
                 }
             }
+        }
+
+        /// <summary>A folder of the host's as GogDocSync names it in a private field, expanded.</summary>
+        private static string HostFolder(GogDocSync sync, string field)
+        {
+            FieldInfo name = typeof(GogDocSync).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance);
+            return Environment.ExpandEnvironmentVariables((string)name.GetValue(sync));
         }
     }
 }

@@ -171,13 +171,15 @@ namespace Google.GData.Client
 
         /// <summary>
         /// An upload: convert=false keeps a file, ocr=true makes a document of the text read from
-        /// the image, else the content type tells the kind. A target language keeps the text as it
-        /// is, since no translator can be had.
+        /// the image, else the content type tells the kind. A target language stores the content
+        /// translated into it (in the format the translator reads, when it does not read this one).
         /// </summary>
         public StoredEntry Upload(string folderId, Route route, string title, string contentType, byte[] content)
         {
             if (route.Param("ocr") == "true")
                 return Create(folderId, "document", title, "text/plain", Encoding.UTF8.GetBytes(Conversions.Ocr(content, contentType)));
+            if (route.Param("targetLanguage") != null)
+                content = Conversions.Translate(content, ref contentType, route.Param("targetLanguage"));
             string kind = route.Param("convert") == "false" ? "file" : KindOf(contentType);
             return Create(folderId, kind, title, contentType, content);
         }

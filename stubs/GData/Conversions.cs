@@ -1,8 +1,10 @@
 // The Documents List service converted on its side; the stand-in does it with LibreOffice
-// (exports into another format) and tesseract (OCR, with pdftoppm for a PDF's pages).
+// (exports into another format), tesseract (OCR, with pdftoppm for a PDF's pages) and apertium
+// (translations from English, with pdftotext for a PDF).
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -22,6 +24,14 @@ namespace Google.GData.Client
             { "application/vnd.ms-powerpoint", "ppt" },
             { "application/vnd.openxmlformats-officedocument.presentationml.presentation", "pptx" },
             { "application/pdf", "pdf" }
+        };
+
+        /// <summary>The format apertium translates each format in: its own, or one it is made into first.</summary>
+        private static readonly Dictionary<string, string> translatedAs = new Dictionary<string, string>
+        {
+            { "txt", "txt" }, { "html", "html" }, { "rtf", "rtf" }, { "odt", "odt" }, { "docx", "docx" }, { "doc", "docx" },
+            { "xlsx", "xlsx" }, { "xls", "xlsx" }, { "ods", "xlsx" }, { "csv", "xlsx" }, { "tsv", "xlsx" },
+            { "pptx", "pptx" }, { "ppt", "pptx" }, { "pdf", "txt" }
         };
 
         /// <summary>The content in the asked format: as stored when it is that format already.</summary>
@@ -67,6 +77,41 @@ namespace Google.GData.Client
                 foreach (string image in images)
                     text.Append(Run("tesseract", "\"" + image + "\" stdout -l eng", work));
                 return text.ToString();
+            }
+            finally
+            {
+                Directory.Delete(work, true);
+            }
+        }
+
+        /// <summary>
+        /// The content translated from English into the language (two letters, or its three-letter
+        /// ISO code) by the apertium mode that has it; contentType becomes the format translated.
+        /// </summary>
+        public static byte[] Translate(byte[] content, ref string contentType, string language)
+        {
+            CultureInfo culture = CultureInfo.GetCultures(CultureTypes.NeutralCultures).FirstOrDefault(c => c.Name == language);
+            string[] names = { language, culture == null ? language : culture.ThreeLetterISOLanguageName };
+            string work = NewFolder();
+            try
+            {
+                string mode = Run("apertium", "-l", work).Split('\n').Select(m => m.Trim().Split('-'))
+                    .Where(m => m.Length == 2 && (m[0] == "en" || m[0] == "eng") && names.Contains(m[1]))
+                    .Select(m => m[0] + "-" + m[1]).FirstOrDefault();
+                string extension;
+                if (mode == null || !extensions.TryGetValue(contentType, out extension))
+                    throw new GDataRequestException(400, "InvalidTargetLanguage", "Cannot translate " + contentType + " into " + language);
+                string format = translatedAs[extension];
+                if (extension == "pdf")
+                {
+                    File.WriteAllBytes(Path.Combine(work, "source.pdf"), content);
+                    Run("pdftotext", "-enc UTF-8 source.pdf source.txt", work);
+                }
+                else
+                    File.WriteAllBytes(Path.Combine(work, "source." + format), Export(content, contentType, format));
+                Run("apertium", "-f " + format + " " + mode + " source." + format + " result." + format, work);
+                contentType = extensions.First(p => p.Value == format).Key;
+                return File.ReadAllBytes(Path.Combine(work, "result." + format));
             }
             finally
             {
