@@ -79,6 +79,7 @@ namespace dao4syncgdoc
             XmlDocument doc = new XmlDocument();
             doc.XmlResolver = null;
             doc.Load(fetchUnreadStream);
+            fetchUnreadStream.Close();
 
             XmlNodeList xmlNodes = doc.GetElementsByTagName("docs:largestChangestamp");
             if (xmlNodes != null)
@@ -194,10 +195,11 @@ namespace dao4syncgdoc
                     string updated = entry.Updated.ToString("yyyyMMddHHmmss");
                     CacheItem item = folderMap[folderId];
                     xmlTemp.LoadXml(item.Content);
-                    xmlLeaf = xmlTemp.SelectSingleNode("//fi[@id='" + entryId + "']");
+                    xmlLeaf = xmlTemp.SelectSingleNode("//*[@id='" + entryId + "']");
                     if (xmlLeaf != null)
                     {
                         xmlLeaf.Attributes["up"].Value = updated;
+                        xmlLeaf.Attributes["t"].Value = entry.Title.Text;
                         item.Content = xmlTemp.InnerXml;
                         item.Modified = DateTime.Now;
                     }
@@ -206,7 +208,7 @@ namespace dao4syncgdoc
                 case CacheOperation.delete:
                     item = folderMap[folderId];
                     xmlTemp.LoadXml(item.Content);
-                    xmlLeaf = xmlTemp.SelectSingleNode("//fi[@id='" + entryId + "']");
+                    xmlLeaf = xmlTemp.SelectSingleNode("//*[@id='" + entryId + "']");
                     if (xmlLeaf != null)
                     {
                         XmlNode parent = xmlLeaf.ParentNode;
@@ -271,6 +273,7 @@ namespace dao4syncgdoc
                 XmlDocument doc = new XmlDocument();
                 doc.XmlResolver = null;
                 doc.Load(fetchUnreadStream);
+                fetchUnreadStream.Close();
 
                 logger.Debug("Cache Analyzing:\n" + doc.InnerXml);
 
@@ -451,10 +454,10 @@ namespace dao4syncgdoc
                                     string cr = temp.ToString("yyyyMMddHHmmss");
 
                                     content += "id=\"" + resourceId + "\" ";
-                                    content += "t=\"" + title + "\" ";
+                                    content += "t=\"" + XMLEncode(title) + "\" ";
                                     content += "ro=\"false\" ";
                                     content += "cr=\"" + cr + "\" ";
-                                    content += "uri=\"" + PrepareUrl(alternateUri) + "\" ";
+                                    content += "uri=\"" + alternateUri + "\" ";
                                     content += "up=\"" + up + "\">";
                                     // leaf content
                                     content += close;
@@ -598,6 +601,7 @@ namespace dao4syncgdoc
             XmlDocument doc = new XmlDocument();
             doc.XmlResolver = null;
             doc.Load(fetchUnreadStream);
+            fetchUnreadStream.Close();
 
             q = doc.GetElementsByTagName("gd:quotaBytesUsed")[0].InnerText;
             trash = doc.GetElementsByTagName("docs:quotaBytesUsedInTrash")[0].InnerText;
@@ -653,12 +657,12 @@ namespace dao4syncgdoc
                 }
             }
 
-            result = "<d>";
             int retry = 0;
             while (true)
             {
                 try
                 {
+                    result = "<d>";
                     Uri feedUri = new Uri("https://docs.google.com/feeds/default/private/full/folder%3Aroot/contents/");
                     Feed<Document> feed = request.Get<Document>(feedUri);
 
@@ -685,7 +689,7 @@ namespace dao4syncgdoc
 
                             resourceId = entry.ResourceId;
                             result += "id=\"" + resourceId + "\" ";
-                            result += "t=\"" + entry.Title + "\" ";
+                            result += "t=\"" + XMLEncode(entry.Title) + "\" ";
                             result += "ro=\"" + entry.ReadOnly.ToString() + "\" ";
                             result += "cr=\"" + entry.AtomEntry.Published.ToString("yyyyMMddHHmmss") + "\" ";
                             result += "uri=\"" + PrepareUrl(entry.AtomEntry.AlternateUri.Content) + "\" ";
@@ -709,7 +713,7 @@ namespace dao4syncgdoc
                     TimeSpan diff1 = DateTime.Now - start;
                     logger.Info("Read / in " + diff1.TotalSeconds.ToString() + " sec");
                 }
-                catch (WebException e)
+                catch (WebException e) when (retry++ < 3)
                 {
                     // this seems caused by re-intialize thru a first folder refresh
                     System.Threading.Thread.Sleep(250);
@@ -813,7 +817,7 @@ namespace dao4syncgdoc
 
                         string resourceId = entry.ResourceId;
                         result += "id=\"" + resourceId + "\" ";
-                        result += "t=\"" + entry.Title + "\" ";
+                        result += "t=\"" + XMLEncode(entry.Title) + "\" ";
                         result += "ro=\"" + entry.ReadOnly.ToString() + "\" ";
                         result += "cr=\"" + entry.AtomEntry.Published.ToString("yyyyMMddHHmmss") + "\" ";
                         result += "uri=\"" + PrepareUrl(entry.AtomEntry.AlternateUri.Content) + "\" ";
@@ -970,6 +974,7 @@ namespace dao4syncgdoc
                 // cannot upload empty files 
                 string s = " ";
                 byte[] bytes = Encoding.ASCII.GetBytes(s);
+                stream.Close();
                 stream = new MemoryStream(bytes);
                 logger.Warn("Update document, empty document found");
                 resetContent = true;
@@ -1318,7 +1323,7 @@ namespace dao4syncgdoc
                     entry = request.Service.Insert(docUpLoadLink, f, mime, name) as DocumentEntry;
                     resourceId = entry.ResourceId;
                     result += "id=\"" + resourceId + "\" ";
-                    result += "t=\"" + entry.Title.Text + "\" ";
+                    result += "t=\"" + XMLEncode(entry.Title.Text) + "\" ";
                     result += "cr=\"" + entry.Published.ToString("yyyyMMddHHmmss") + "\" ";
                     result += "uri=\"" + PrepareUrl(entry.AlternateUri.Content) + "\" ";
                     result += "up=\"" + entry.Updated.ToString("yyyyMMddHHmmss") + "\">";
@@ -1395,7 +1400,7 @@ namespace dao4syncgdoc
                     {
                         resourceId = s.DocId;
                         result += "id=\"" + resourceId + "\" ";
-                        result += "t=\"" + s.DocTitle + "\" ";
+                        result += "t=\"" + XMLEncode(s.DocTitle) + "\" ";
                         result += "uri=\"" + PrepareUrl(s.DocUri) + "\" ";
                         result += "cr=\"" + s.DocUpdated + "\" ";
                         result += "up=\"" + s.DocUpdated + "\">";
@@ -1436,7 +1441,8 @@ namespace dao4syncgdoc
             }
             finally
             {
-                f.Close();
+                if (f != null)
+                    f.Close();
             }
         }
 
@@ -1460,7 +1466,7 @@ namespace dao4syncgdoc
                 alternateUri += "/translate?id=";
                 alternateUri += entry.ResourceId.Replace("document:", "");
                 FileInfo localFile = new FileInfo(entry.Title.Text);
-                string name = localFile.Name.Replace(localFile.Extension, "");
+                string name = Path.GetFileNameWithoutExtension(localFile.Name);
                 name = name + "_" + language.ToUpper() + localFile.Extension;
                 name = HttpUtility.UrlEncode(name);
                 alternateUri = alternateUri + "&title=" + name;
@@ -1516,6 +1522,7 @@ namespace dao4syncgdoc
                 {
                     string blank = " ";
                     byte[] bytes = Encoding.ASCII.GetBytes(blank);
+                    f.Close();
                     f = new MemoryStream(bytes);
                 }
 
@@ -1665,6 +1672,7 @@ namespace dao4syncgdoc
                 {
                     string s = " ";
                     byte[] bytes = Encoding.ASCII.GetBytes(s);
+                    f.Close();
                     f = new MemoryStream(bytes);
                 }
 
@@ -1948,13 +1956,13 @@ namespace dao4syncgdoc
                     string orgFile = tempDir + titleName + "_" + ticks + ".txt~";
                     string mp3Path = tempDir + titleName + "_" + ticks;
                     fi = new FileInfo(entry.Title.Text);
-                    string name_ = fi.Name.Replace(fi.Extension, "");
+                    string name_ = Path.GetFileNameWithoutExtension(fi.Name);
 
                     if (language == "")
                     {
                         // extract language from title of document if any
                         FileInfo fi1 = new FileInfo(entry.Title.Text);
-                        string name1 = fi1.Name.Replace(fi1.Extension, "");
+                        string name1 = Path.GetFileNameWithoutExtension(fi1.Name);
                         if (name1.Length > 3)
                         {
                             name1 = name1.Substring(name1.Length - 3);
@@ -2119,6 +2127,7 @@ namespace dao4syncgdoc
                 {
                     output.Write(frame.RawData, 0, frame.RawData.Length);
                 }
+                reader.Dispose();
             }
         }
 
@@ -2213,10 +2222,12 @@ namespace dao4syncgdoc
                     }
                     else
                     {
+                        writeFS.Close();
                         logger.Error("Failed to open file " + localPath);
                         status = "<err>failed to open file " + localPath + "</err>";
                     }
-                    stream.Close();
+                    if (stream != null)
+                        stream.Close();
                 }
                 else
                 {
@@ -2324,7 +2335,7 @@ namespace dao4syncgdoc
                 string cre = atomDoc.GetElementsByTagName("updated")[0].InnerText;
                 DateTime newCre = DateTime.Parse(Utilities.DecodedValue(cre), CultureInfo.InvariantCulture);
                 result += "id=\"" + resourceId + "\" ";
-                result += "t=\"" + title + "\" ";
+                result += "t=\"" + XMLEncode(title) + "\" ";
                 result += "ro=\"false\" ";
 
                 XmlNodeList links = atomDoc.GetElementsByTagName("link");
@@ -2393,7 +2404,7 @@ namespace dao4syncgdoc
                 string cre = atomDoc.GetElementsByTagName("updated")[0].InnerText;
                 DateTime newCre = DateTime.Parse(Utilities.DecodedValue(cre), CultureInfo.InvariantCulture);
                 result += "id=\"" + resourceId + "\" ";
-                result += "t=\"" + title + "\" ";
+                result += "t=\"" + XMLEncode(title) + "\" ";
                 result += "ro=\"false\" ";
 
                 XmlNodeList links = atomDoc.GetElementsByTagName("link");
@@ -2514,7 +2525,7 @@ namespace dao4syncgdoc
                 string cre = atomDoc.GetElementsByTagName("updated")[0].InnerText;
                 DateTime newCre = DateTime.Parse(Utilities.DecodedValue(cre), CultureInfo.InvariantCulture);
                 result += "id=\"" + resourceId + "\" ";
-                result += "t=\"" + title + "\" ";
+                result += "t=\"" + XMLEncode(title) + "\" ";
                 result += "ro=\"false\" ";
 
                 XmlNodeList links = atomDoc.GetElementsByTagName("link");
@@ -2801,6 +2812,7 @@ namespace dao4syncgdoc
                 if (entry == null)
                 {
                     logger.Warn("Failed to delete entry  id="+id);
+                    result = last;
                     return;
                 }
                 parentId = GetParentId(entry);
@@ -2892,7 +2904,7 @@ namespace dao4syncgdoc
                     {
                         string updateResult = result;
                         // entryId == id of renamed entry
-                        UpdateCache(CacheOperation.update, entryId, folderId, old, updateResult);
+                        UpdateCache(CacheOperation.update, entryId, folderId, entry, updateResult);
                     }
                     else
                     {
@@ -3017,7 +3029,7 @@ namespace dao4syncgdoc
                     result = "<fi ";
 
                 result += "id=\"" + docEntryNew.ResourceId + "\" ";
-                result += "t=\"" + docEntryNew.Title + "\" ";
+                result += "t=\"" + XMLEncode(docEntryNew.Title.Text) + "\" ";
                 string cr = docEntryNew.AtomEntry.Updated.ToString("yyyyMMddHHmmss");
                 result += "cr=\""+ cr + "\" ";
                 result += "uri=\"" + PrepareUrl(docEntryNew.AtomEntry.AlternateUri.Content) + "\" ";

@@ -63,6 +63,7 @@ namespace dao4syncgdoc
 		{
 			if (m_disposed) return;
 			if (!m_dlgClosed) Stop();
+			if (m_hinstance != System.IntPtr.Zero) FreeLibrary(m_hinstance);
 			m_ipDialog = null;
 			m_disposed = true;
 		}
@@ -310,6 +311,10 @@ namespace dao4syncgdoc
 			[MarshalAs (UnmanagedType.LPTStr)] string lpFileName,  
 			System.IntPtr hFile,         
 			LoadLibraryExFlags dwFlags );
+
+		//	   and release it again
+		[DllImport("kernel32", SetLastError=true)]
+		private static extern bool FreeLibrary(System.IntPtr hModule);
 
 		//	3) Bring a window to the foreground
 		[DllImport("user32.dll")]

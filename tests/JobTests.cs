@@ -1,3 +1,4 @@
+using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -44,6 +45,22 @@ namespace dao4syncgdoc.Tests
             string status = "";
             new GogDocSync().Login(user, "", "", ref status);
             Assert.StartsWith("<err>", status);
+
+            // a service that cannot be reached: a few tries, then an error
+            string store = Environment.GetEnvironmentVariable("GDOCS_STORE");
+            Environment.SetEnvironmentVariable("GDOCS_STORE", Session.LocalFile("store", "not a folder"));
+            try
+            {
+                Thread login = new Thread(() => new GogDocSync().Login(user, "secret", "", ref status));
+                login.IsBackground = true;
+                login.Start();
+                Assert.True(login.Join(30000));
+                Assert.StartsWith("<err>", status);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("GDOCS_STORE", store);
+            }
         }
 
         [Fact]
@@ -104,7 +121,9 @@ namespace dao4syncgdoc.Tests
             first.Shutdown();
 
             Thread.Sleep(1100);
-            Session.Login(user).RenameEntry("after.txt", id, "", ref result);
+            IMyDAOGogDataSync other = Session.Login(user);
+            other.RenameEntry("after.txt", id, "", ref result);
+            Upload(other, "Q&A.txt", "text");
 
             IMyDAOGogDataSync second = new GogDocSync();
             second.CacheBehavior(true);
@@ -116,6 +135,7 @@ namespace dao4syncgdoc.Tests
             third.CacheBehavior(true);
             third.Login(user, "secret", "", ref status);
             Assert.Contains("t=\"after.txt\"", Root(third));
+            Assert.True(Session.HasTitle(Root(third), "Q&A.txt"));
 
             third.ClearCache();
             Assert.Empty(Directory.GetFiles(Session.AppFolder, "*.img"));
@@ -132,6 +152,11 @@ namespace dao4syncgdoc.Tests
 
             sync.CopyDocumentToRemote(Path.Combine(Session.Root, "missing.txt"), "", ref result);
             Assert.Equal("<err>File not existing</err>", result);
+
+            string locked = Session.LocalFile("locked.txt", "text");
+            using (new FileStream(locked, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                sync.CopyDocumentToRemote(locked, "", ref result);
+            Assert.StartsWith("<err>", result);
 
             sync.CopyDocumentToRemote(Session.LocalFile("empty.bin", ""), "", ref result);
             Assert.StartsWith("file:", Session.Attr(result, "id"));
@@ -160,6 +185,13 @@ namespace dao4syncgdoc.Tests
             Assert.Contains("Big title", text);
             Assert.Contains("Some bold words", text);
             Assert.DoesNotContain("<", text);
+
+            // a format the document cannot be exported to: an error, and the local file is let go
+            string path = Path.Combine(Path.GetDirectoryName(Session.LocalFile("x", "")), "page.ppt");
+            string status = "";
+            sync.CopyDocumentToLocal(path, id, ref status);
+            Assert.Equal("<err>failed to open file " + path + "</err>", status);
+            Assert.Equal("", File.ReadAllText(path));
         }
 
         [Fact]
@@ -173,6 +205,14 @@ namespace dao4syncgdoc.Tests
             Assert.StartsWith("<fo id=\"folder:", inner);
             sync.GetFolder(Session.Attr(top, "id"), "/Top", ref listing);
             Assert.Contains(Session.Attr(inner, "id"), listing);
+
+            // titles with the characters that XML escapes
+            string name = "Q&A <\"1\">";
+            sync.CreateFolder(name, "", ref top);
+            sync.CreateSubFolder(name, Session.Attr(top, "id"), ref inner);
+            sync.GetFolder(Session.Attr(top, "id"), "/Q&A", ref listing);
+            foreach (string xml in new[] { top, inner, listing, Root(sync) })
+                Assert.True(Session.HasTitle(xml, name), xml);
         }
 
         [Fact]
@@ -201,6 +241,15 @@ namespace dao4syncgdoc.Tests
 
             sync.DeleteEntry("folder:root", ref result);
             Assert.Equal("<err>Cannot delete root folder</err>", result);
+            sync.DeleteEntry("document:nothere", ref result);
+            Assert.StartsWith("<err>", result);
+
+            // with caching, a deleted folder leaves the cached listing
+            IMyDAOGogDataSync cached = Session.Login(Session.NewUser(), true);
+            string folder = "";
+            cached.CreateFolder("Box", "", ref folder);
+            cached.DeleteEntry(Session.Attr(folder, "id"), ref result);
+            Assert.DoesNotContain(Session.Attr(folder, "id"), Root(cached));
         }
 
         [Fact]
@@ -215,6 +264,16 @@ namespace dao4syncgdoc.Tests
 
             sync.RenameEntry("other.txt", "", "", ref result);
             Assert.Equal("<err>Document Id missing</err>", result);
+
+            // with caching, the cached listing takes the new titles of a file and a folder
+            IMyDAOGogDataSync cached = Session.Login(Session.NewUser(), true);
+            string folder = "";
+            cached.CreateFolder("Box", "", ref folder);
+            cached.RenameEntry("Crate", Session.Attr(folder, "id"), "", ref result);
+            cached.RenameEntry("final.txt", Upload(cached, "draft.txt", "text"), "", ref result);
+            string root = Root(cached);
+            Assert.Contains("t=\"Crate\"", root);
+            Assert.Contains("t=\"final.txt\"", root);
         }
 
         [Fact]
@@ -263,6 +322,12 @@ namespace dao4syncgdoc.Tests
             Assert.Equal("<okay/>", result);
             string expected = "/translate?id=" + id.Substring("document:".Length) + "&title=story_DE.txt&lang=de";
             Assert.Contains(expected, Session.Opened(expected));
+
+            // a title without an extension
+            sync.RenameEntry("story", id, "", ref result);
+            sync.TranslateDocument("", id, "", "de", ref result);
+            Assert.Equal("<okay/>", result);
+            Assert.Contains("&title=story_DE&", Session.Opened("&title=story_DE&"));
         }
 
         [Fact]

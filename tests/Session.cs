@@ -1,7 +1,9 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
+using System.Xml.Linq;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -56,9 +58,10 @@ namespace dao4syncgdoc.Tests
             return "user" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.com";
         }
 
-        public static IMyDAOGogDataSync Login(string user)
+        public static IMyDAOGogDataSync Login(string user, bool caching = false)
         {
             IMyDAOGogDataSync sync = new GogDocSync();
+            sync.CacheBehavior(caching);
             string status = "";
             sync.Login(user, "secret", "", ref status);
             Assert.Equal("<okay/>", status);
@@ -86,6 +89,12 @@ namespace dao4syncgdoc.Tests
             for (int i = 0; i < 100 && !(File.Exists(OpenerLog) && File.ReadAllText(OpenerLog).Contains(text)); i++)
                 System.Threading.Thread.Sleep(100);
             return File.Exists(OpenerLog) ? File.ReadAllText(OpenerLog) : "";
+        }
+
+        /// <summary>True when a result string is well-formed XML and an element in it has this title.</summary>
+        public static bool HasTitle(string xml, string title)
+        {
+            return XElement.Parse(xml).DescendantsAndSelf().Any(e => (string)e.Attribute("t") == title);
         }
 
         /// <summary>The value of an attribute of the first element in a result string.</summary>

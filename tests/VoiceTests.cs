@@ -42,8 +42,9 @@ namespace dao4syncgdoc.Tests
             IMyDAOGogDataSync sync = Session.Login();
             string folder = Path.GetDirectoryName(Session.LocalFile("x", ""));
             string result = "";
-            sync.ExtractVoiceFromDocument(Upload(sync, "speech.txt", "The quick brown fox jumps over the lazy dog. "
-                + "It is a sentence that uses every letter of the alphabet. Typists have used it for a long time."), folder, "en", ref result);
+            string docId = Upload(sync, "speech.txt", "The quick brown fox jumps over the lazy dog. "
+                + "It is a sentence that uses every letter of the alphabet. Typists have used it for a long time.");
+            sync.ExtractVoiceFromDocument(docId, folder, "en", ref result);
             Assert.Equal("<okay/>", result);
             int frames = 0;
             using (Mp3FileReader reader = new Mp3FileReader(Path.Combine(folder, "speech.mp3")))
@@ -53,6 +54,12 @@ namespace dao4syncgdoc.Tests
             }
             Assert.True(frames > 0);
             Assert.Contains("speech.mp3", Session.Opened("speech.mp3"));
+
+            // a title without an extension
+            sync.RenameEntry("notes", docId, "", ref result);
+            sync.ExtractVoiceFromDocument(docId, folder, "en", ref result);
+            Assert.Equal("<okay/>", result);
+            Assert.True(File.Exists(Path.Combine(folder, "notes.mp3")));
 
             string id = Upload(sync, "speech.bin", "data");
             Assert.StartsWith("file:", id);

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text;
 using System.Xml.Linq;
 using Google.GData.Documents;
@@ -48,7 +49,8 @@ namespace Google.GData.Client
         private readonly Dictionary<string, StoredEntry> entries = new Dictionary<string, StoredEntry>();
 
         /// <summary>
-        /// Runs one request on the account: loads it, checks the password, and saves it after.
+        /// Runs one request on the account: loads it, checks the password, and saves it after. A
+        /// store that cannot be opened answers as a service that cannot be reached.
         /// </summary>
         public static T Run<T>(GDataCredentials credentials, Func<Account, T> operation)
         {
@@ -56,7 +58,15 @@ namespace Google.GData.Client
                 throw new GDataRequestException(401, "InvalidCredentials", "Invalid credentials for " + credentials.Username);
             lock (sync)
             {
-                Account account = new Account(credentials.Username);
+                Account account;
+                try
+                {
+                    account = new Account(credentials.Username);
+                }
+                catch (IOException e)
+                {
+                    throw new WebException("The service cannot be reached: " + e.Message, WebExceptionStatus.ConnectFailure);
+                }
                 T result = operation(account);
                 account.Save();
                 return result;

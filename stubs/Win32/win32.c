@@ -24,6 +24,12 @@ void *LoadLibraryEx(const char *name, void *file, uint32_t flags)
     return name != NULL && strcasecmp(name, "shell32.dll") == 0 ? &shell32 : NULL;
 }
 
+/* kernel32: releases a handle of LoadLibraryEx; nonzero for the one it gives. */
+int FreeLibrary(void *module)
+{
+    return module == &shell32;
+}
+
 /* urlmon: the MIME type the first bytes show, as a malloc'd UTF-16 string. */
 static const char *sniff(const unsigned char *b, uint32_t n)
 {
