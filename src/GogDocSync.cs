@@ -109,7 +109,7 @@ namespace dao4syncgdoc
                     }
                     else
                         changeStamp = GetLastChangeStamp();
-                    logger.Debug("Read cache successfully, changeStamp=" + changeStamp.ToString());
+                    logger.Debug("Read cache successfully, changeStamp=" + changeStamp);
                 }
                 else
                 {
@@ -169,7 +169,7 @@ namespace dao4syncgdoc
             FileSerializer.Serialize(cacheFileFolder, folderMap);
             FileSerializer.Serialize(cacheFileEntry, entryToFolderMap);
 
-            logger.Debug("Cache written, changeStamp=" + changeStamp.ToString());
+            logger.Debug("Cache written, changeStamp=" + changeStamp);
         }
     
         //
@@ -913,7 +913,7 @@ namespace dao4syncgdoc
 
             result = "<fi ";
 
-            DocumentEntry docEntry = null, entry = null;
+            DocumentEntry docEntry = null;
             FileInfo fi = new FileInfo(localPath);
 
             logger.Debug("Start Updating file=" + fi.Name + " docId=" + documentId);
@@ -972,8 +972,7 @@ namespace dao4syncgdoc
             if (stream.Length == 0)
             {
                 // cannot upload empty files 
-                string s = " ";
-                byte[] bytes = Encoding.ASCII.GetBytes(s);
+                byte[] bytes = Encoding.ASCII.GetBytes(" ");
                 stream.Close();
                 stream = new MemoryStream(bytes);
                 logger.Warn("Update document, empty document found");
@@ -996,12 +995,10 @@ namespace dao4syncgdoc
                 cmd = "If-Match: " + old.Etag;
                 factory.CustomHeaders.Add(cmd);
 
-                string d = old.MediaUri.ToString();
-
                 if (GetDocumentType(old) == Document.DocumentType.Unknown)
                     u = "?v=3&convert=false";
 
-                Uri docuri = new Uri(d + u);
+                Uri docuri = new Uri(old.MediaUri.ToString() + u);
 
                 // added retry handling...
                 int retry = 0;
@@ -1107,8 +1104,7 @@ namespace dao4syncgdoc
                     string parentId = GetParentId(old);
                     if (useCaching)
                     {
-                        string updateResult = result;
-                        UpdateCache(CacheOperation.update, resourceId, parentId, old, updateResult);
+                        UpdateCache(CacheOperation.update, resourceId, parentId, old, result);
                     }
                     else
                     {
@@ -1150,7 +1146,6 @@ namespace dao4syncgdoc
 
         private void OnDoneUpdate(object sender, AsyncOperationCompletedEventArgs e)
         {
-            DocumentEntry dlgDocEntry = e.Entry as DocumentEntry;
             if (e.Cancelled)
             {
                 doneProgress = true;
@@ -1192,7 +1187,6 @@ namespace dao4syncgdoc
 
         private void OnDoneCopyToRemote(object sender, AsyncOperationCompletedEventArgs e)
         {
-            DocumentEntry dlgDocEntry = e.Entry as DocumentEntry;
             if (e.Cancelled)
             {
                 doneProgress = true;
@@ -1298,8 +1292,7 @@ namespace dao4syncgdoc
                 // check length (cannot convert or upload "empty" files)
                 if (f.Length == 0)
                 {
-                    string s = " ";
-                    byte[] bytes = Encoding.ASCII.GetBytes(s);
+                    byte[] bytes = Encoding.ASCII.GetBytes(" ");
                     f = new MemoryStream(bytes);
                     logger.Warn("Copy document to remote, empty document found");
                     makeItEmpty = true;
@@ -1309,11 +1302,7 @@ namespace dao4syncgdoc
                 if (folderId == "")
                     folderId = "folder:root";
 
-                string name = "";
-                if (conv == "")
-                    name = fi.Name;
-                else
-                    name = fi.Name;
+                string name = fi.Name;
 
                 string resourceId = "";
 
@@ -1520,8 +1509,7 @@ namespace dao4syncgdoc
                 // check length (cannot convert or upload "empty" files)
                 if (f.Length == 0)
                 {
-                    string blank = " ";
-                    byte[] bytes = Encoding.ASCII.GetBytes(blank);
+                    byte[] bytes = Encoding.ASCII.GetBytes(" ");
                     f.Close();
                     f = new MemoryStream(bytes);
                 }
@@ -1670,8 +1658,7 @@ namespace dao4syncgdoc
                 // check length (cannot convert or upload "empty" files)
                 if (f.Length == 0)
                 {
-                    string s = " ";
-                    byte[] bytes = Encoding.ASCII.GetBytes(s);
+                    byte[] bytes = Encoding.ASCII.GetBytes(" ");
                     f.Close();
                     f = new MemoryStream(bytes);
                 }
@@ -1682,8 +1669,6 @@ namespace dao4syncgdoc
 
                 string name = fi.Name.Replace(fi.Extension, "");
                 name += "_as_text.doc";
-
-                GDataRequestFactory factory = (GDataRequestFactory)request.Service.RequestFactory;
 
                 if (fi.Length < PROGRESS_LIMIT)
                 {
@@ -2359,8 +2344,7 @@ namespace dao4syncgdoc
                 {
                     if (useCaching)
                     {
-                        string createResult = result;
-                        UpdateCache(CacheOperation.create, resourceId, parentFolderId, null, createResult);
+                        UpdateCache(CacheOperation.create, resourceId, parentFolderId, null, result);
                     }
                     else
                     {
@@ -2428,8 +2412,7 @@ namespace dao4syncgdoc
                 {
                     if (useCaching)
                     {
-                        string createResult = result;
-                        UpdateCache(CacheOperation.create, resourceId, parentFolderId, null, createResult);
+                        UpdateCache(CacheOperation.create, resourceId, parentFolderId, null, result);
                     }
                     else
                     {
@@ -2551,8 +2534,7 @@ namespace dao4syncgdoc
                 {
                     if (useCaching)
                     {
-                        string createResult = result;
-                        UpdateCache(CacheOperation.create, resourceId, folderId, null, createResult);
+                        UpdateCache(CacheOperation.create, resourceId, folderId, null, result);
                     }
                     else
                     {
@@ -2646,7 +2628,6 @@ namespace dao4syncgdoc
                 rup.AsyncOperationProgress +=
                     new AsyncOperationProgressEventHandler(OnProgress);
 
-                Stream newEntryLocation = null;
                 int retry = 0;
                 while (true)
                 {
@@ -2707,8 +2688,7 @@ namespace dao4syncgdoc
                 {
                     if (useCaching)
                     {
-                        string createResult = result;
-                        UpdateCache(CacheOperation.create, s.DocId, folderId, null, createResult);
+                        UpdateCache(CacheOperation.create, s.DocId, folderId, null, result);
                     }
                     else
                     {
@@ -2902,9 +2882,8 @@ namespace dao4syncgdoc
                 {
                     if (useCaching)
                     {
-                        string updateResult = result;
                         // entryId == id of renamed entry
-                        UpdateCache(CacheOperation.update, entryId, folderId, entry, updateResult);
+                        UpdateCache(CacheOperation.update, entryId, folderId, entry, result);
                     }
                     else
                     {
@@ -2936,16 +2915,12 @@ namespace dao4syncgdoc
 
         private string PrepareUrl(string url)
         {
-            string s = url;
-            s = s.Replace("&", "&amp;");
-            return s;
+            return url.Replace("&", "&amp;");
         }
 
         private string EncodeId(string id)
         {
-            string s = id;
-            s = s.Replace(":", "%3A");
-            return s;
+            return id.Replace(":", "%3A");
         }
 
         //
@@ -3045,8 +3020,7 @@ namespace dao4syncgdoc
                     if (useCaching)
                     {
                         UpdateCache(CacheOperation.delete, sourceId, sourceFolderId, null, null);
-                        string moveResult = result;
-                        UpdateCache(CacheOperation.create, sourceId, destId, null, moveResult);
+                        UpdateCache(CacheOperation.create, sourceId, destId, null, result);
                     }
                     else
                     {
@@ -3108,9 +3082,8 @@ namespace dao4syncgdoc
                 {
                     System.IntPtr mimetype;
                     FindMimeFromData(0, null, buffer, 256, null, 0, out mimetype, 0);
-                    System.IntPtr mimeTypePtr = mimetype;
-                    string mime = Marshal.PtrToStringUni(mimeTypePtr);
-                    Marshal.FreeCoTaskMem(mimeTypePtr);
+                    string mime = Marshal.PtrToStringUni(mimetype);
+                    Marshal.FreeCoTaskMem(mimetype);
                     logger.Info("Found MIME=" + mime + " file=" + filename);
                     return mime;
                 }
