@@ -1992,7 +1992,7 @@ namespace dao4syncgdoc
                     StringBuilder temp2 = new StringBuilder();
                     // max length of text is limited to 100 chars per translation...
                     char[] buffer2 = new char[90];
-                    int readed = 90;
+                    int readed = buffer2.Length;
                     List<string> mp3s = new List<string>();
 
                     using(StreamReader reader = new StreamReader(tempFile))
@@ -2001,7 +2001,7 @@ namespace dao4syncgdoc
                         // as long as we a resulting in text reading...
                         while (readed > 0)
                         {
-                            readed = reader.Read(buffer2 , 0, 90);
+                            readed = reader.Read(buffer2 , 0, buffer2.Length);
                             temp2.Append(buffer2, 0, readed);
 
                             string xx = temp2.ToString();
@@ -2718,11 +2718,11 @@ namespace dao4syncgdoc
                 StreamReader sr = new StreamReader(resultStream);
                 char[] buffer = new char[256];
                 StringBuilder sb = new StringBuilder(1024);
-                int readed = sr.Read(buffer, 0, 256);
+                int readed = sr.Read(buffer, 0, buffer.Length);
                 while (readed > 0)
                 {
                     sb.Append(buffer, 0, readed);
-                    readed = sr.Read(buffer, 0, 256);
+                    readed = sr.Read(buffer, 0, buffer.Length);
                 }
                 sr.Close();
                 resultStream.Close();
@@ -3073,8 +3073,8 @@ namespace dao4syncgdoc
                 byte[] buffer = new byte[256];
                 using (FileStream fs = new FileStream(filename, FileMode.Open))
                 {
-                    if (fs.Length >= 256)
-                        fs.Read(buffer, 0, 256);
+                    if (fs.Length >= buffer.Length)
+                        fs.Read(buffer, 0, buffer.Length);
                     else
                         fs.Read(buffer, 0, (int)fs.Length);
                 }

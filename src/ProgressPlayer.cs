@@ -64,7 +64,7 @@ namespace dao4syncgdoc
             try
             {
                 int upwindow = GetForegroundWindow();
-                IntPtr nDesktopHandle = new IntPtr(0);
+                IntPtr nDesktopHandle = IntPtr.Zero;
                 progress = new WinProgressDialog(nDesktopHandle);
 
                 // Total is 100, so step is read as a percentage.

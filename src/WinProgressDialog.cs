@@ -124,7 +124,7 @@ namespace dao4syncgdoc
 				else
 				{
 					//	No animation so set the animation to null (0)
-					m_ipDialog.SetAnimation(System.IntPtr.Zero, (ushort)0);
+					m_ipDialog.SetAnimation(System.IntPtr.Zero, 0);
 				}
 			}
 		}
