@@ -934,14 +934,14 @@ namespace dao4syncgdoc
                 mime = MimeHelper.MimeType(fi.Extension);
                 if (null == mime)
                 {
-                    string xx = GetMimeFromFile(localPath);
-                    if (null == xx)
+                    string sniffedMime = GetMimeFromFile(localPath);
+                    if (null == sniffedMime)
                     {
                         mime = "application/octet-stream";
                     }
                     else
                     {
-                        mime = xx;
+                        mime = sniffedMime;
                     }
                 }
             }
@@ -1266,14 +1266,14 @@ namespace dao4syncgdoc
                     mime = MimeHelper.MimeType(fi.Extension);
                     if (null == mime)
                     {
-                        string xx = GetMimeFromFile(localPath);
-                        if (null == xx)
+                        string sniffedMime = GetMimeFromFile(localPath);
+                        if (null == sniffedMime)
                         {
                             mime = "application/octet-stream";
                         }
                         else
                         {
-                            mime = xx;
+                            mime = sniffedMime;
                         }
                     }
                 }
@@ -1641,14 +1641,14 @@ namespace dao4syncgdoc
                 mime = MimeHelper.MimeType(fi.Extension);
                 if (null == mime)
                 {
-                    string ms = GetMimeFromFile(localPath);
-                    if (null == ms)
+                    string sniffedMime = GetMimeFromFile(localPath);
+                    if (null == sniffedMime)
                     {
                         mime = "application/octet-stream";
                     }
                     else
                     {
-                        mime = ms;
+                        mime = sniffedMime;
                     }
                 }
 
@@ -1802,7 +1802,7 @@ namespace dao4syncgdoc
         }
 
         // avoids error => cannot export HTML
-        private string __BuildDocumentPartialExportUrl(string baseUrl)
+        private string BuildDocumentPartialExportUrl(string baseUrl)
         {
             char param_separator = '?';
 
@@ -1832,7 +1832,7 @@ namespace dao4syncgdoc
                 return Document.DocumentType.Document;
         }
 
-        public Stream __Download(DocumentEntry document, 
+        public Stream Download(DocumentEntry document, 
                                 Document.DownloadType type, string baseDomain,
                                 int sheetNumber)
         {
@@ -1851,7 +1851,7 @@ namespace dao4syncgdoc
             Google.GData.Client.Service service = request.Service;
             
             string exportUrl =
-                    __BuildDocumentPartialExportUrl(document.Content.Src.ToString());
+                    BuildDocumentPartialExportUrl(document.Content.Src.ToString());
 
             switch (documentType)
             {
@@ -2004,13 +2004,13 @@ namespace dao4syncgdoc
                             readed = reader.Read(buffer2 , 0, buffer2.Length);
                             temp2.Append(buffer2, 0, readed);
 
-                            string xx = temp2.ToString();
-                            if(xx.StartsWith("\0", StringComparison.Ordinal))
+                            string chunk = temp2.ToString();
+                            if(chunk.StartsWith("\0", StringComparison.Ordinal))
                             {            
                                 break;
                             }
 
-                            if (xx == "" || xx.Trim() == "")
+                            if (chunk == "" || chunk.Trim() == "")
                                 continue;
 
                             // erase here ... avoid google bug ?????
@@ -2018,7 +2018,7 @@ namespace dao4syncgdoc
                             
                             // try it again ...
                             string url = "http://translate.google.com/translate_tts?tl=" + language + "&q=";
-                            url += HttpUtility.UrlEncode(xx, Encoding.GetEncoding("utf-8"));
+                            url += HttpUtility.UrlEncode(chunk, Encoding.GetEncoding("utf-8"));
 
                             using (WebClient wc = new WebClient())
                             {
@@ -2026,7 +2026,7 @@ namespace dao4syncgdoc
 
                                 string mp3 = mp3Path + "_" + sub.ToString() + ".mp3";
                                 wc.DownloadFile(url, mp3);
-                                logger.Debug("Translated " + xx + " in lang=" + language);
+                                logger.Debug("Translated " + chunk + " in lang=" + language);
                                 System.Threading.Thread.Sleep(350);
                                 mp3s.Add(mp3);
                             }
@@ -2134,7 +2134,7 @@ namespace dao4syncgdoc
             Google.GData.Client.Service service = request.Service;
 
             string exportUrl =
-                    __BuildDocumentPartialExportUrl(document.Content.Src.ToString());
+                    BuildDocumentPartialExportUrl(document.Content.Src.ToString());
 
             exportUrl += "txt";
 
@@ -3027,11 +3027,11 @@ namespace dao4syncgdoc
 
                         RefreshFolder(sourceFolderId);
                         // Forbidden...
-                        string x = "";
+                        string listing = "";
                         for (int j = 0; j < 3; j++)
                         {
-                            GetFolder(sourceFolderId, sourceFolderId, ref x);
-                            if (x.Contains(sourceId))
+                            GetFolder(sourceFolderId, sourceFolderId, ref listing);
+                            if (listing.Contains(sourceId))
                             {
                                 // try again...
                                 logger.Warn("Entry=" + sourceId + " should *NOT* exists anymore in folder=" + sourceFolderId);
