@@ -318,13 +318,13 @@ namespace dao4syncgdoc
                                 else if (child.Attributes["rel"] != null &&
                                     child.Attributes["rel"].Value == "http://schemas.google.com/docs/2007#parent")
                                 { // parent folder uri format
-                                    string value1 = child.Attributes["href"].Value;
+                                    string parentHref = child.Attributes["href"].Value;
                                     
-                                    string parent_ = DocumentId(value1);
-                                    if (parent_ != null)
-                                        parentUri = "folder:" + parent_;
+                                    string parentDocumentId = DocumentId(parentHref);
+                                    if (parentDocumentId != null)
+                                        parentUri = "folder:" + parentDocumentId;
                                     else
-                                        logger.Fatal("Cache Analyzing, cannot extract parent folder id, parentUri=" + value1);
+                                        logger.Fatal("Cache Analyzing, cannot extract parent folder id, parentUri=" + parentHref);
                                 }
                             }                            
                             else if (child.Name == "docs:changestamp")
@@ -1946,8 +1946,7 @@ namespace dao4syncgdoc
                     if (language == "")
                     {
                         // extract language from title of document if any
-                        FileInfo fi1 = new FileInfo(entry.Title.Text);
-                        string name1 = Path.GetFileNameWithoutExtension(fi1.Name);
+                        string name1 = Path.GetFileNameWithoutExtension(fi.Name);
                         if (name1.Length > 3)
                         {
                             name1 = name1.Substring(name1.Length - 3);
