@@ -1,6 +1,6 @@
 // Stands in for the Windows shell's progress dialog (the COM class ProgressDialog and its
-// IProgressDialog interface), which Mono cannot create: a small Windows Forms window on a UI
-// thread of its own.
+// IProgressDialog interface), which Mono cannot create: a small Windows Forms window on the
+// stand-in's UI thread.
 using System;
 using System.Drawing;
 using System.Threading;
@@ -40,36 +40,67 @@ namespace dao4syncgdoc
         private ulong total = 0;
         private volatile bool cancelled = false;
         private Form form = null;
+        // Every window of the stand-in is made, drawn and closed on one UI thread, which runs
+        // for the rest of the process; ui is a hidden control of that thread.
+        private static Control ui = null;
+        private static readonly object uiLock = new object();
         private Label[] lineLabels = new Label[3];
         private Label animationLabel, cancelLabel;
         private ProgressBar bar;
 
         public void StartProgressDialog(IntPtr hwndParent, object punkEnableModless, uint dwFlags, IntPtr pvResevered)
         {
-            ManualResetEvent shown = new ManualResetEvent(false);
-            Exception error = null;
-            Thread thread = new Thread(delegate()
+            UiThread().BeginInvoke((MethodInvoker)delegate
             {
-                try
-                {
-                    Application.Run(CreateForm(dwFlags, shown));
-                }
-                catch (Exception e)
-                {
-                    error = e;
-                    shown.Set();
-                }
+                CreateForm(dwFlags);
+                Show();
+                form.Show();
             });
-            thread.IsBackground = true;
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            shown.WaitOne();
-            if (error != null) throw error;
         }
 
+        // Queued behind the opening, so it also closes a window that had not opened yet.
         public void StopProgressDialog()
         {
-            if (form != null && !form.IsDisposed) form.BeginInvoke((MethodInvoker)form.Close);
+            UiThread().BeginInvoke((MethodInvoker)delegate
+            {
+                if (form != null && !form.IsDisposed) form.Close();
+            });
+        }
+
+        // The first call starts the thread and waits until it can take windows, so a display that
+        // cannot be opened is thrown to the caller.
+        private static Control UiThread()
+        {
+            lock (uiLock)
+            {
+                if (ui != null) return ui;
+                ManualResetEvent ready = new ManualResetEvent(false);
+                Exception error = null;
+                Control control = null;
+                Thread thread = new Thread(delegate()
+                {
+                    try
+                    {
+                        control = new Control();
+                        control.Visible = false;
+                        IntPtr handle = control.Handle;
+                        ready.Set();
+                        Application.Run();
+                    }
+                    catch (Exception e)
+                    {
+                        error = e;
+                        ready.Set();
+                    }
+                });
+                thread.IsBackground = true;
+                thread.SetApartmentState(ApartmentState.STA);
+                thread.Start();
+                ready.WaitOne();
+                if (error != null) throw error;
+                ui = control;
+                return ui;
+            }
         }
 
         public void SetTitle(string pwzTitle)
@@ -117,7 +148,7 @@ namespace dao4syncgdoc
         {
         }
 
-        private Form CreateForm(uint flags, ManualResetEvent shown)
+        private Form CreateForm(uint flags)
         {
             Form f = new Form();
             form = f;
@@ -144,11 +175,6 @@ namespace dao4syncgdoc
                 Show();
             };
             f.Controls.Add(cancel);
-            f.Shown += delegate
-            {
-                Show();
-                shown.Set();
-            };
             return f;
         }
 
@@ -161,9 +187,10 @@ namespace dao4syncgdoc
             return label;
         }
 
-        // Runs on the window's thread.
+        // Runs on the UI thread.
         private void Show()
         {
+            if (form == null || form.IsDisposed) return;
             form.Text = title;
             for (int i = 0; i < 3; i++)
                 lineLabels[i].Text = lines[i];
@@ -174,7 +201,7 @@ namespace dao4syncgdoc
 
         private void Refresh()
         {
-            if (form != null && form.IsHandleCreated && !form.IsDisposed) form.BeginInvoke((MethodInvoker)Show);
+            if (ui != null) ui.BeginInvoke((MethodInvoker)Show);
         }
     }
 }
