@@ -83,7 +83,7 @@ namespace dao4syncgdoc
                     {
                         control = new Control();
                         control.Visible = false;
-                        IntPtr handle = control.Handle;
+                        IntPtr handle = control.Handle; // BeginInvoke needs the handle
                         ready.Set();
                         Application.Run();
                     }
